@@ -238,8 +238,8 @@ namespace CRM
             {
                 rcv_data = Combine(rcv_data, data, len);
                 // The verbatim string is two backslash characters, which MakeMessage uses as the
-                // field separator.
-                splitStrings = Encoding.UTF8.GetString(rcv_data).Split(new[] { @"\\" }, StringSplitOptions.RemoveEmptyEntries);
+                // field separator. The fourth field keeps the rest of the read, next frames included.
+                splitStrings = Encoding.UTF8.GetString(rcv_data).Split(new[] { @"\\" }, 4, StringSplitOptions.RemoveEmptyEntries);
 
                 // 완벽히 파싱하지 못하엿으면 무시
                 if (splitStrings.Length < 4)

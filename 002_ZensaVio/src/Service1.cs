@@ -85,7 +85,7 @@ namespace ZensaVio
             try
             {
                 var strAssemblyLocation = Assembly.GetEntryAssembly().Location;
-                var iLastDirDelimiter = strAssemblyLocation.LastIndexOf('\\');
+                var iLastDirDelimiter = strAssemblyLocation.LastIndexOf(Path.DirectorySeparatorChar);
                 var jsonPath = Path.Combine(strAssemblyLocation.Substring(0, iLastDirDelimiter), "Settings.json");
                 // The stream is never disposed, so the file stays open until the stream is
                 // finalized.
