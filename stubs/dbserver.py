@@ -17,9 +17,9 @@ import struct
 import sys
 import threading
 
-SQL_BATCH, RPC, REPLY, ATTENTION, LOGIN7, PRELOGIN = 0x01, 0x03, 0x04, 0x06, 0x10, 0x12
+SQL_BATCH, RPC, REPLY, LOGIN7, PRELOGIN = 0x01, 0x03, 0x04, 0x10, 0x12
 DONE, DONEPROC, DONEINPROC = 0xFD, 0xFE, 0xFF
-DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
+DONE_MORE, DONE_ERROR, DONE_COUNT = 0x01, 0x02, 0x10
 NVARCHAR = 0xE7
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # Latin1_General, case-insensitive
 
@@ -127,9 +127,7 @@ def prelogin():
 
 def login(size):
     ack = token(0xAD, b"\x01" + bytes([0x74, 0, 0, 4]) + b_varchar("dbserver stand-in") + bytes([15, 0, 0, 0]))
-    return (envchange(1, b_varchar("Dentop"), b_varchar("master"))
-            + envchange(2, b_varchar("us_english"), b_varchar(""))
-            + envchange(7, bytes([len(COLLATION)]) + COLLATION, b"\x00")
+    return (envchange(7, bytes([len(COLLATION)]) + COLLATION, b"\x00")
             + ack
             + envchange(4, b_varchar(str(size)), b_varchar(str(size)))
             + done(DONE, 0))
@@ -220,8 +218,6 @@ def serve(conn):
                 send_message(conn, batch(data), size)
             elif kind == RPC:
                 send_message(conn, rpc(data), size)
-            elif kind == ATTENTION:
-                send_message(conn, done(DONE, DONE_ATTN), size)
 
 
 def main():
