@@ -1,8 +1,9 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using CRM;
 using Xunit;
 
@@ -74,7 +75,7 @@ namespace Tests
         }
     }
 
-    public class CRMNetTests : System.IDisposable
+    public class CRMNetTests : IDisposable
     {
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly CRMNet net = new CRMNet();
@@ -123,7 +124,7 @@ namespace Tests
         [Fact]
         public void RequestFromThePeerRaisesRemotePatRequest()
         {
-            var requests = new System.Collections.Concurrent.BlockingCollection<Dictionary<string, string>>();
+            var requests = new BlockingCollection<Dictionary<string, string>>();
             net.RemotePatRequest += r => requests.Add(new Dictionary<string, string>(r));
             net.ConnectServer("127.0.0.1", Port, "{}");
             var peer = Accept(5000);
