@@ -44,32 +44,39 @@ namespace Tests
         }
 
         [Fact]
-        public void LengthThatIsNotANumberDropsTheBufferAndTheNextFrameParses()
+        public void MalformedHeaderDropsTheBufferAndTheNextFrameParses()
         {
             Put(@"MSGP 1.0\\CONTENT-TYPE REQ/X\\LENGTH abc\\{}");
             Put(Frame("REQ/SCHEDULE", "{}"));
+            Put(@"MSGX 1.0\\CONTENT-TYPE REQ/X\\LENGTH 2\\{}");
+            Put(Frame("REQ/PATIENT", "{}"));
 
-            Assert.Single(parsed);
+            Assert.Equal(2, parsed.Count);
             Assert.Equal("REQ/SCHEDULE", parsed[0]["CONTENT-TYPE"]);
+            Assert.Equal("REQ/PATIENT", parsed[1]["CONTENT-TYPE"]);
         }
 
         [Fact]
         public void LengthCountsUtf8BytesSoAKoreanBodyArrivesWhole()
         {
             Put(Frame("REQ/PATIENT", "{\"patname\":\"홍길동\"}"));
+            // One byte a read cuts every Korean character between reads.
+            foreach (var b in Encoding.UTF8.GetBytes(Frame("REQ/PATIENT", "{\"patname\":\"김철수\"}")))
+                handler.PutData(new[] { b }, 1);
 
-            Assert.Single(parsed);
+            Assert.Equal(2, parsed.Count);
             Assert.Equal("{\"patname\":\"홍길동\"}", parsed[0]["CONTENTS"]);
+            Assert.Equal("{\"patname\":\"김철수\"}", parsed[1]["CONTENTS"]);
         }
 
         [Fact]
         public void TwoFramesInOneReadAreBothDeliveredInOrder()
         {
-            Put(Frame("REQ/A", "{\"a\":1}") + Frame("REQ/B", "{\"b\":2}"));
+            Put(Frame("REQ/A", @"{""path"":""C:\\temp""}") + Frame("REQ/B", "{\"b\":2}"));
 
             Assert.Equal(2, parsed.Count);
             Assert.Equal("REQ/A", parsed[0]["CONTENT-TYPE"]);
-            Assert.Equal("{\"a\":1}", parsed[0]["CONTENTS"]);
+            Assert.Equal(@"{""path"":""C:\\temp""}", parsed[0]["CONTENTS"]);
             Assert.Equal("REQ/B", parsed[1]["CONTENT-TYPE"]);
             Assert.Equal("{\"b\":2}", parsed[1]["CONTENTS"]);
         }
@@ -134,6 +141,40 @@ namespace Tests
             Assert.True(requests.TryTake(out request, 5000));
             Assert.Equal("REQ/PATIENT", request["CONTENT-TYPE"]);
             Assert.Equal("{\"patname\":\"홍길동\"}", request["CONTENTS"]);
+        }
+
+        [Fact]
+        public void ResetByThePeerRaisesNetworkStatusFalse()
+        {
+            var status = new BlockingCollection<bool>();
+            net.NetworkStatus += s => status.Add(s);
+            net.ConnectServer("127.0.0.1", Port, "{}");
+            var peer = Accept(5000);
+            peer.LingerState = new LingerOption(true, 0);
+            peer.Close();
+
+            bool up, down;
+            Assert.True(status.TryTake(out up, 5000) && up);
+            Assert.True(status.TryTake(out down, 5000), "no NetworkStatus after the reset");
+            Assert.False(down);
+        }
+
+        [Fact]
+        public void DisconnectWhileTheReaderHandlesARequestEndsTheReaderQuietly()
+        {
+            var logs = new BlockingCollection<string>();
+            net.LogMessage += m => logs.Add(m);
+            net.RemotePatRequest += r => net.Disconnect();
+            net.ConnectServer("127.0.0.1", Port, "{}");
+            var peer = Accept(5000);
+            peer.Send(Encoding.UTF8.GetBytes(net.MakeMessage("1.0", "REQ/PATIENT", "{}")));
+
+            // The reader's next Receive meets the closed socket and ends with this log line
+            // instead of an unhandled exception that takes the process down.
+            var disposed = new ObjectDisposedException(typeof(Socket).FullName).Message;
+            string log;
+            while (logs.TryTake(out log, 5000) && log != disposed) { }
+            Assert.Equal(disposed, log);
         }
     }
 }

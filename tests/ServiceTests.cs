@@ -50,8 +50,11 @@ namespace Tests
             return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
         }
 
-        [Fact]
-        public void ServiceRegistersAnswersTheNineRequestsAndStops()
+        /// <summary>
+        /// Copies the built service into dir with a Settings.json for these ports and starts it
+        /// under mono-service; the project's root is returned.
+        /// </summary>
+        private string StartService(int dbPort, int apiPort)
         {
             var testDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             var root = testDir;
@@ -61,14 +64,36 @@ namespace Tests
 
             foreach (var f in Directory.GetFiles(buildDir))
                 File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            File.WriteAllText(Path.Combine(dir, "Settings.json"), "{\"db_ip\":\"127.0.0.1\",\"db_port\":\"" + dbPort +
+                "\",\"apisvr_ip\":\"127.0.0.1\",\"apisvr_port\":\"" + apiPort + "\",\"id\":\"test\",\"pwd\":\"secret\"}");
+            service = Start("mono-service", "--no-daemon -l:" + Path.Combine(dir, "zv.lock") + " -d:" + dir + " " + Path.Combine(dir, "ZensaVio.exe"));
+            return root;
+        }
+
+        private string Log()
+        {
+            var path = Path.Combine(dir, "ZensaVio.log");
+            if (!File.Exists(path))
+                return "";
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
+        private void StopService()
+        {
+            Start("kill", "-TERM " + service.Id).WaitForExit();
+            Assert.True(service.WaitForExit(15000), "the service did not stop on SIGTERM");
+            Assert.Contains("Service stopped", Log());
+        }
+
+        [Fact]
+        public void ServiceRegistersAnswersTheNineRequestsAndStops()
+        {
             var dbPort = FreePort();
             api.Start();
             var apiPort = ((IPEndPoint)api.LocalEndpoint).Port;
-            File.WriteAllText(Path.Combine(dir, "Settings.json"), "{\"db_ip\":\"127.0.0.1\",\"db_port\":\"" + dbPort +
-                "\",\"apisvr_ip\":\"127.0.0.1\",\"apisvr_port\":\"" + apiPort + "\",\"id\":\"test\",\"pwd\":\"secret\"}");
-
+            var root = StartService(dbPort, apiPort);
             dbserver = Start("python3", Path.Combine(root, "stubs", "dbserver.py") + " " + dbPort);
-            service = Start("mono-service", "--no-daemon -l:" + Path.Combine(dir, "zv.lock") + " -d:" + dir + " " + Path.Combine(dir, "ZensaVio.exe"));
 
             Assert.True(api.Server.Poll(60 * 1000 * 1000, SelectMode.SelectRead), "the service did not connect");
             var peer = api.AcceptSocket();
@@ -115,11 +140,20 @@ namespace Tests
             peer.Send(Encoding.UTF8.GetBytes(net.MakeMessage("1.0", "REQ/UNKNOWN", "{}")));
             Assert.Equal("{\"result\":\"false\",\"fail_cause\":\"3001\"}", ask("BOOKING/CANCEL", "{\"ModifyKey\":\"2\"}"));
 
-            Start("kill", "-TERM " + service.Id).WaitForExit();
-            Assert.True(service.WaitForExit(15000), "the service did not stop on SIGTERM");
-            var log = File.ReadAllText(Path.Combine(dir, "ZensaVio.log"));
-            Assert.Contains("db_ip[127.0.0.1], db_port[" + dbPort + "], apisvr_ip[127.0.0.1], apisvr_port[" + apiPort + "], id[test], pwd[******]", log);
-            Assert.Contains("Service stopped", log);
+            StopService();
+            Assert.Contains("db_ip[127.0.0.1], db_port[" + dbPort + "], apisvr_ip[127.0.0.1], apisvr_port[" + apiPort + "], id[test], pwd[******]", Log());
+        }
+
+        [Fact]
+        public void StopWhileTheServiceStillWaitsForTheNetworkIsAStop()
+        {
+            // Nothing listens on either port; the start goes on to wait for the internet.
+            StartService(FreePort(), FreePort());
+            for (var i = 0; i < 300 && !Log().Contains("Read setting info"); i++)
+                System.Threading.Thread.Sleep(100);
+            System.Threading.Thread.Sleep(1000);
+
+            StopService();
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Text;
 using System.Collections.Generic;
+using System.Linq;
 using System.Timers;
 
 namespace CRM
@@ -93,6 +94,7 @@ namespace CRM
             catch (SocketException e)
             {
                 LogMessage?.Invoke(e.Message);
+                tcp.Close();
                 // Retries only happen once a target has been stored by an earlier successful
                 // connect, so a first failed attempt does not auto-retry.
                 if (curIP != "" && curPort != 0)
@@ -127,7 +129,7 @@ namespace CRM
                         break;
                     }
 
-                    LogMessage?.Invoke("RcvBuffer: " + Encoding.UTF8.GetString(readBytes));
+                    LogMessage?.Invoke("RcvBuffer: " + Encoding.UTF8.GetString(readBytes, 0, readLen));
 
                     msgHandler.PutData(readBytes, readLen);
                 }
@@ -142,12 +144,24 @@ namespace CRM
                 {
                     Console.WriteLine(e.Message);
                     LogMessage?.Invoke(e.Message);
+                    NetworkStatus?.Invoke(false);
+
+                    break;
+                }
+                catch (ObjectDisposedException e)
+                {
+                    Console.WriteLine(e.Message);
+                    LogMessage?.Invoke(e.Message);
 
                     break;
                 }
             }
             
-            tcp.Close();
+            curTcp.Close();
+            // A newer connection may already be in tcp after a Disconnect and ConnectServer; its
+            // state is left to its own reader.
+            if (tcp != curTcp)
+                return;
             isConnected = false;
 
             // Only a drop the user did not request schedules a reconnect.
@@ -162,11 +176,13 @@ namespace CRM
             timer.Stop();
 
             // This is set before the socket is closed, so that the reader thread, which exits when
-            // the close ends its Receive, does not restart the reconnect timer.
+            // the close ends its Receive, does not restart the reconnect timer. Only the socket is
+            // closed here, so a reader or a reply still at work gets ObjectDisposedException, which
+            // the reader catches, and not a null Client; the reader closes the TcpClient.
             isUserDisconnect = true;
             isConnected = false;
             NetworkStatus?.Invoke(false);
-            tcp?.Close();
+            tcp?.Client?.Close();
         }
 
         public bool SendAll(byte[] data)
@@ -230,8 +246,8 @@ namespace CRM
             // split on separators again.
             if (dicParsedData.ContainsKey("CONTENTS"))
             {
-                byte[] combinedData = Combine(Encoding.UTF8.GetBytes(dicParsedData["CONTENTS"]), data, len);
-                dicParsedData["CONTENTS"] = Encoding.UTF8.GetString(combinedData);
+                rcv_data = Combine(rcv_data, data, len);
+                dicParsedData["CONTENTS"] = Encoding.UTF8.GetString(rcv_data);
                 ParseContents();
             }
             else
@@ -239,7 +255,8 @@ namespace CRM
                 rcv_data = Combine(rcv_data, data, len);
                 // The verbatim string is two backslash characters, which MakeMessage uses as the
                 // field separator. The fourth field keeps the rest of the read, next frames included.
-                splitStrings = Encoding.UTF8.GetString(rcv_data).Split(new[] { @"\\" }, 4, StringSplitOptions.RemoveEmptyEntries);
+                string rcv_str = Encoding.UTF8.GetString(rcv_data);
+                splitStrings = rcv_str.Split(new[] { @"\\" }, 4, StringSplitOptions.RemoveEmptyEntries);
 
                 // 완벽히 파싱하지 못하엿으면 무시
                 if (splitStrings.Length < 4)
@@ -253,7 +270,11 @@ namespace CRM
                     the_parsed = splitStrings[0].Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (the_parsed.Length < 2 || the_parsed[0] != "MSGP")
+                    {
+                        dicParsedData.Clear();
+                        rcv_data = new byte[0];
                         return;
+                    }
 
                     dicParsedData[the_parsed[0]] = the_parsed[1];
                 }
@@ -263,7 +284,11 @@ namespace CRM
                     the_parsed = splitStrings[1].Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (the_parsed.Length < 2 || the_parsed[0] != "CONTENT-TYPE")
+                    {
+                        dicParsedData.Clear();
+                        rcv_data = new byte[0];
                         return;
+                    }
 
                     dicParsedData[the_parsed[0]] = the_parsed[1];
                 }
@@ -273,7 +298,11 @@ namespace CRM
                     the_parsed = splitStrings[2].Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (the_parsed.Length < 2 || the_parsed[0] != "LENGTH")
+                    {
+                        dicParsedData.Clear();
+                        rcv_data = new byte[0];
                         return;
+                    }
 
                     int parsedLen;
                     if (!Int32.TryParse(the_parsed[1], out parsedLen) || parsedLen < 0)
@@ -286,6 +315,9 @@ namespace CRM
                 }
                 
                 dicParsedData["CONTENTS"] = splitStrings[3];
+                // From here rcv_data holds only the body's bytes, so a character cut between two
+                // reads is decoded once it is whole and LENGTH is compared with the bytes received.
+                rcv_data = rcv_data.Skip(Encoding.UTF8.GetByteCount(rcv_str.Substring(0, rcv_str.Length - splitStrings[3].Length))).ToArray();
                 ParseContents();
             }
         }
@@ -309,7 +341,7 @@ namespace CRM
                 rcv_data = new byte[0];
                 return;
             }
-            byte[] cont_arr = Encoding.UTF8.GetBytes(dicParsedData["CONTENTS"]);
+            byte[] cont_arr = rcv_data;
             byte[] remain_arr = null;
 
             // The body is still incomplete, so the partial data is kept and the next PutData call

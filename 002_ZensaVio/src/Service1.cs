@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CRM;
 using Newtonsoft.Json;
@@ -51,7 +52,9 @@ namespace ZensaVio
         protected override void OnStart(string[] args)
         {
             logger.Info("서비스 시작");
-            Init();
+            // Init waits for the network and the database, which can outlast the service manager's
+            // start timeout, so it runs on its own thread; a background one ends with the service.
+            new Thread(Init) { IsBackground = true }.Start();
         }
 
         private bool WaitForInternetAvailable()
@@ -87,17 +90,16 @@ namespace ZensaVio
                 var strAssemblyLocation = Assembly.GetEntryAssembly().Location;
                 var iLastDirDelimiter = strAssemblyLocation.LastIndexOf(Path.DirectorySeparatorChar);
                 var jsonPath = Path.Combine(strAssemblyLocation.Substring(0, iLastDirDelimiter), "Settings.json");
-                // The stream is never disposed, so the file stays open until the stream is
-                // finalized.
                 var jsonFile = File.Open(jsonPath, FileMode.Open);
                 var buffer = new byte[jsonFile.Length];
                 // A single Read is assumed to fill the buffer, which holds only for files under 2
                 // GB read in one pass.
                 jsonFile.Read(buffer, 0, (int)jsonFile.Length);
+                jsonFile.Close();
                 var jsonStr = Encoding.UTF8.GetString(buffer);
-                // Replaces the defaults wholesale, so a Settings.json missing a key leaves that
-                // member null rather than falling back to the default.
-                settings = JsonConvert.DeserializeObject(jsonStr);
+                // Each key in Settings.json replaces its default; a missing key keeps the default.
+                foreach (var pair in JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonStr))
+                    ((IDictionary<string, object>)settings)[pair.Key] = pair.Value;
             }
             catch (FileNotFoundException ex)
             {
@@ -159,6 +161,7 @@ namespace ZensaVio
             {
                 WebClient webClient = new WebClient();
                 string status = webClient.DownloadString("http://www.msftncsi.com/ncsi.txt");//"Microsoft NCSI";
+                webClient.Dispose();
                 // Any reply other than the exact expected text, such as a captive portal page,
                 // counts as offline.
                 if (status != "Microsoft NCSI")
