@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using CRM;
 using Xunit;
 
@@ -150,8 +151,8 @@ namespace Tests
             // Nothing listens on either port; the start goes on to wait for the internet.
             StartService(FreePort(), FreePort());
             for (var i = 0; i < 300 && !Log().Contains("Read setting info"); i++)
-                System.Threading.Thread.Sleep(100);
-            System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(100);
+            Thread.Sleep(1000);
 
             StopService();
         }
