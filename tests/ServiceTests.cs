@@ -61,7 +61,7 @@ namespace Tests
             var root = testDir;
             while (!File.Exists(Path.Combine(root, "BackEnd.sln")))
                 root = Path.GetDirectoryName(root);
-            var buildDir = Path.Combine(root, "002_ZensaVio", testDir.Substring(Path.Combine(root, "tests").Length + 1));
+            var buildDir = Path.Combine(root, "ZensaVio", testDir.Substring(Path.Combine(root, "tests").Length + 1));
 
             foreach (var f in Directory.GetFiles(buildDir))
                 File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
