@@ -341,25 +341,24 @@ namespace CRM
                 rcv_data = new byte[0];
                 return;
             }
-            byte[] cont_arr = rcv_data;
             byte[] remain_arr = null;
 
             // The body is still incomplete, so the partial data is kept and the next PutData call
             // appends to it.
-            if (cont_len > cont_arr.Length)
+            if (cont_len > rcv_data.Length)
                 return;
 
             // Bytes past LENGTH belong to the next frame. For example, with LENGTH 5 and 8 body
             // bytes, 5 are delivered and the remaining 3 are fed back into PutData after the
             // buffer is reset.
-            if (cont_len < cont_arr.Length)
+            if (cont_len < rcv_data.Length)
             {
                 byte[] parse_arr = new byte[cont_len];
-                System.Buffer.BlockCopy(cont_arr, 0, parse_arr, 0, cont_len);
+                System.Buffer.BlockCopy(rcv_data, 0, parse_arr, 0, cont_len);
                 dicParsedData["CONTENTS"] = Encoding.UTF8.GetString(parse_arr);
 
-                remain_arr = new byte[cont_arr.Length - cont_len];
-                Array.Copy(cont_arr, cont_len, remain_arr, 0, remain_arr.Length);
+                remain_arr = new byte[rcv_data.Length - cont_len];
+                Array.Copy(rcv_data, cont_len, remain_arr, 0, remain_arr.Length);
             }
             else
                 rcv_data = new byte[0];

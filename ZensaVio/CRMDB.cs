@@ -66,7 +66,7 @@ namespace ZensaVio
                         // The patient rows come from a second result set and are read only when
                         // the status row says "true". On failure, patient_list is serialized as an
                         // empty array, not left out.
-                        if ((bool)(bookingProc.result == "true") && (bool)(reader.NextResult()))
+                        if ((bool)(bookingProc.result == "true") && reader.NextResult())
                         {
                             while (reader.Read())
                             {
@@ -78,7 +78,7 @@ namespace ZensaVio
                         // ExpandoObject serializes as a JSON object whose members keep the names
                         // assigned here, so these names form the reply contract.
                         bookingProc.patient_list = patientList.ToArray();
-                        result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                        result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                     }
                 }
             }
@@ -116,7 +116,7 @@ namespace ZensaVio
                         bookingProc.fail_cause = reader["fail_cause"].ToString();
                         List<dynamic> patientList = new List<dynamic>();
 
-                        if ((bool)(bookingProc.result == "true") && (bool)(reader.NextResult()))
+                        if ((bool)(bookingProc.result == "true") && reader.NextResult())
                         {
                             while (reader.Read())
                             {
@@ -126,7 +126,7 @@ namespace ZensaVio
                             }
                         }
                         bookingProc.patient_list = patientList.ToArray();
-                        result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                        result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                         // The using block would dispose the reader anyway. This explicit Close
                         // only ends it earlier.
                         reader.Close();
@@ -169,7 +169,7 @@ namespace ZensaVio
                         bookingProc.fail_cause = reader["fail_cause"].ToString();
                         List<dynamic> scheduleList = new List<dynamic>();
 
-                        if ((bool)(bookingProc.result == "true") && (bool)(reader.NextResult()))
+                        if ((bool)(bookingProc.result == "true") && reader.NextResult())
                         {
                             while (reader.Read())
                             {
@@ -181,7 +181,7 @@ namespace ZensaVio
                             }
                         }
                         bookingProc.schedule_list = scheduleList.ToArray();
-                        result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                        result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                     }
                 }
             }
@@ -229,7 +229,7 @@ namespace ZensaVio
                             timeList[timeList.Count - 1].offreason = reader["offreason"].ToString();
                         }
                         bookingProc.schedule_list = timeList.ToArray();
-                        result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                        result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                     }
                 }
             }
@@ -297,7 +297,7 @@ namespace ZensaVio
                         {
                             bookingProc.result = reader["result"].ToString();
                             bookingProc.fail_cause = reader["fail_cause"].ToString();
-                            result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                            result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                             break;
                         }
                     }
@@ -334,7 +334,7 @@ namespace ZensaVio
                         {
                             bookingProc.result = reader["result"].ToString();
                             bookingProc.fail_cause = reader["fail_cause"].ToString();
-                            result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                            result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                             break;
                         }
                     }
@@ -370,7 +370,7 @@ namespace ZensaVio
                         {
                             bookingProc.result = reader["result"].ToString();
                             bookingProc.fail_cause = reader["fail_cause"].ToString();
-                            result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                            result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                             break;
                         }
                     }
@@ -407,7 +407,7 @@ namespace ZensaVio
                         bookingProc.fail_cause = reader["fail_cause"].ToString();
                         List<dynamic> bookingList = new List<dynamic>();
 
-                        if ((bool)(bookingProc.result == "true") && (bool)(reader.NextResult()))
+                        if ((bool)(bookingProc.result == "true") && reader.NextResult())
                         {
                             while (reader.Read())
                             {
@@ -420,7 +420,7 @@ namespace ZensaVio
                             }
                         }
                         bookingProc.booking_list = bookingList.ToArray();
-                        result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                        result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                     }
                 }
             }
@@ -454,7 +454,7 @@ namespace ZensaVio
                         bookingProc.fail_cause = reader["fail_cause"].ToString();
                         List<dynamic> bookingList = new List<dynamic>();
 
-                        if ((bool)(bookingProc.result == "true") && (bool)(reader.NextResult()))
+                        if ((bool)(bookingProc.result == "true") && reader.NextResult())
                         {
                             while (reader.Read())
                             {
@@ -467,7 +467,7 @@ namespace ZensaVio
                             }
                         }
                         bookingProc.booking_list = bookingList.ToArray();
-                        result = Convert.ToString(Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc));
+                        result = Newtonsoft.Json.JsonConvert.SerializeObject(bookingProc);
                     }
                 }
             }
